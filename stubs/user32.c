@@ -98,7 +98,7 @@ intptr_t SendMessageTimeout(void *hWnd, unsigned Msg, uintptr_t wParam, void *lP
     struct timespec start, now;
 
     *lpdwResult = 0;
-    if (Msg != WM_COPYDATA || title == NULL || cds == NULL || cds->cbData < 0)
+    if (Msg != WM_COPYDATA || title == NULL)
         return 0;
 
     // Opening fails at once when nobody has the window's pipe open for reading.
