@@ -55,7 +55,7 @@ int EnumWindows(EnumWindowsProc lpEnumFunc, void *lParam)
     while (dir && windowCount < 256 && (entry = readdir(dir)) != NULL)
     {
         snprintf(path, sizeof path, "%s/%s", WindowsFolder(), entry->d_name);
-        if (strlen(entry->d_name) < 256 && stat(path, &st) == 0 && S_ISFIFO(st.st_mode))
+        if (stat(path, &st) == 0 && S_ISFIFO(st.st_mode))
             strcpy(titles[windowCount++], entry->d_name);
     }
     if (dir)
